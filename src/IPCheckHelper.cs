@@ -262,7 +262,7 @@ namespace IPChecker
                 var dt = DateTime.Today.AddDays(-daysBeforeToday);
                 foreach (var dirx in dirs)
                 {
-                    string[] arr = dirx.Split('\\');
+                    string[] arr = dirx.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     var tDir = arr[arr.Length - 1];
                     if (string.IsNullOrEmpty(tDir)) continue;
                     try
