@@ -258,7 +258,7 @@ namespace IPChecker
                     url = url.Substring(1, url.Length - 1);
                 }
                 // 组合URL
-                url = request.RequestUri.Scheme + "://" + request.Headers["Host"] + "/" + url;
+                url = request.RequestUri.Scheme + "://" + request.Host + "/" + url;
             }
             return url;
         }
@@ -289,7 +289,7 @@ namespace IPChecker
         {
             long intResult = 0;
             DateTime startTime = new DateTime(1970, 1, 1, 0, 0, 0);
-            intResult = (DateTime.Now.Ticks - startTime.Ticks) / 10000;
+            intResult = (DateTime.UtcNow.Ticks - startTime.Ticks) / 10000;
             return intResult;
         }
 
@@ -336,19 +336,19 @@ namespace IPChecker
                     }
                     catch { }
                 }
-                switch (name.ToUpper())
+                switch (name.Trim().ToUpper())
                 {
                     case "COMMENT": if (cook.Comment == null) cook.Comment = value; break;
                     case "COMMENTURL": if (cook.CommentUri == null) cook.CommentUri = new Uri(value); break;
                     case "DISCARD": cook.Discard = true; break;
                     case "DOMAIN": if (cook.Domain == null) cook.Domain = value; break;
-                    case "MAX-AGE":
+                    case "MAX-AGE": if (cook.Expires == DateTime.MinValue && int.TryParse(value, out int maxAge)) cook.Expires = DateTime.Now.AddSeconds(maxAge); break;
                     case "EXPIRES":
-                        if (cook.Expires == DateTime.MinValue) cook.Expires = DateTime.Parse(value); break;
+                        if (cook.Expires == DateTime.MinValue && DateTime.TryParse(value, out DateTime expires)) cook.Expires = expires; break;
                     case "PATH": if (cook.Path == null) cook.Path = value; break;
                     case "PORT": if (cook.Port == null) cook.Port = value; break;
                     case "SECURE": cook.Secure = true; break;
-                    case "VERSION": cook.Version = int.Parse(value); break;
+                    case "VERSION": if (int.TryParse(value, out int version)) cook.Version = version; break;
                 }
             }
             return cook;
@@ -362,7 +362,11 @@ namespace IPChecker
             foreach (var csc in ccs)
             {
                 var csctmp = csc.Replace("&*&", ", ");
-                outCookies.Add(SetCookie(csctmp));
+                try
+                {
+                    outCookies.Add(SetCookie(csctmp));
+                }
+                catch { }
             }
             return outCookies;
         }

@@ -153,7 +153,7 @@ namespace IPChecker
         /// <returns></returns>
         public static bool CheckIsValidIP(string ip)
         {
-            if(System.Net.IPAddress.TryParse(ip, out var _IP))
+            if(System.Net.IPAddress.TryParse(ip, out var _IP) && (_IP.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || ip.Split('.').Length == 4))
             {
                 return true;
             }

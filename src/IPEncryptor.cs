@@ -41,9 +41,10 @@ namespace IPChecker
                 byte[] rgbKey = Encoding.UTF8.GetBytes(key.Substring(0, 8));
                 byte[] rgbIV = Encoding.UTF8.GetBytes(iv.Substring(0, 8));
                 byte[] inputByteArray = Encoding.UTF8.GetBytes(inputString);
-                DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
-                MemoryStream mStream = new MemoryStream();
-                CryptoStream cStream = new CryptoStream(mStream, dCSP.CreateEncryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+                using DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
+                using ICryptoTransform transform = dCSP.CreateEncryptor(rgbKey, rgbIV);
+                using MemoryStream mStream = new MemoryStream();
+                using CryptoStream cStream = new CryptoStream(mStream, transform, CryptoStreamMode.Write);
                 cStream.Write(inputByteArray, 0, inputByteArray.Length);
                 cStream.FlushFinalBlock();
                 return Convert.ToBase64String(mStream.ToArray());
@@ -66,9 +67,10 @@ namespace IPChecker
                 byte[] rgbKey = Encoding.UTF8.GetBytes(key.Substring(0, 8));
                 byte[] rgbIV = Encoding.UTF8.GetBytes(iv.Substring(0, 8));
                 byte[] inputByteArray = Convert.FromBase64String(inputString);
-                DESCryptoServiceProvider DCSP = new DESCryptoServiceProvider();
-                MemoryStream mStream = new MemoryStream();
-                CryptoStream cStream = new CryptoStream(mStream, DCSP.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+                using DESCryptoServiceProvider DCSP = new DESCryptoServiceProvider();
+                using ICryptoTransform transform = DCSP.CreateDecryptor(rgbKey, rgbIV);
+                using MemoryStream mStream = new MemoryStream();
+                using CryptoStream cStream = new CryptoStream(mStream, transform, CryptoStreamMode.Write);
                 cStream.Write(inputByteArray, 0, inputByteArray.Length);
                 cStream.FlushFinalBlock();
                 return Encoding.UTF8.GetString(mStream.ToArray());

@@ -208,7 +208,7 @@ namespace IPChecker
         {
             get
             {
-                if (Type != ProxyType.HTTP && !string.IsNullOrEmpty(this.Username)) return true;
+                if ((Type == ProxyType.SOCKS4 || Type == ProxyType.SOCKS5) && !string.IsNullOrEmpty(this.Username)) return true;
                 else return false;
             }
         }

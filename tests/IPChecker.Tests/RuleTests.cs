@@ -25,9 +25,9 @@ namespace IPChecker.Tests
         }
 
         /// <summary>
-        /// 在本机随机端口监听；answer 为 null 时只接受连接而从不应答。
+        /// 在本机随机端口监听；answer 为 null 时只接受连接而从不应答，status 可带附加的响应头。
         /// </summary>
-        private static TcpListener Listen(string answer, out string url)
+        private static TcpListener Listen(string answer, out string url, string status = "200 OK")
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -40,7 +40,7 @@ namespace IPChecker.Tests
                         StreamReader reader = new StreamReader(stream);
                         while (!string.IsNullOrEmpty(reader.ReadLine())) { }
                         byte[] body = Encoding.UTF8.GetBytes(answer);
-                        stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                        stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
                         stream.Write(body);
                     }
                 });
@@ -53,6 +53,18 @@ namespace IPChecker.Tests
         {
             using (Listen("from 1.2.3.4 via 5.6.7.8", out string url))
                 Assert.Equal("5.6.7.8", IPCheckHelper.Check(url, null, ProxyType.HTTP, 30, out _));
+        }
+
+        [Fact]
+        public void RelativeRedirectKeepsTheRequestHost()
+        {
+            using (Listen("", out string url, "302 Found\r\nLocation: /IP/Get.aspx"))
+            {
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url + "a/b");
+                request.AllowAutoRedirect = false;
+                using (HttpWebResponse response = HttpHelper.GetResponse(request))
+                    Assert.Equal(url + "IP/Get.aspx", HttpHelper.GetFoword(request, response));
+            }
         }
 
         [Fact]
