@@ -36,10 +36,10 @@ namespace IPChecker
         {
             if (timeout <= 0) timeout = checkTimeout;
 
-            return Check1(url, proxy, type, timeout, 1, out error);
+            return CheckWithFallback(url, proxy, type, timeout, 1, out error);
         }
 
-        private static string Check1(string url, string proxy, ProxyType type, int timeout, int loop, out string error)
+        private static string CheckWithFallback(string url, string proxy, ProxyType type, int timeout, int loop, out string error)
         {
             if(string.IsNullOrEmpty(url)) url = "http://" + IPCheckHelper.checkUrl1;
             else
@@ -49,18 +49,18 @@ namespace IPChecker
 
             if (StaticClass.IsDebugMode)
                 Console.WriteLine($"检测接口：{url}");
-            var checkResult = Check2(url, proxy, type, timeout).Result;
+            var checkResult = CheckWithTimeout(url, proxy, type, timeout).Result;
             error = "";
             if (checkResult.Success)
             {
                 string ipString = checkResult.Result;
                 if (!string.IsNullOrEmpty(ipString))
                 {
-                    string reg = Regex.Match(ipString, @"\(\[.*?\]\)").Value;
-                    if (!string.IsNullOrEmpty(reg))
+                    string wrapped = Regex.Match(ipString, @"\(\[.*?\]\)").Value;
+                    if (!string.IsNullOrEmpty(wrapped))
                     {
-                        reg = reg.Substring(2, reg.Length - 4);
-                        ipString = IPEncryptor._IP(reg);
+                        wrapped = wrapped.Substring(2, wrapped.Length - 4);
+                        ipString = IPEncryptor._IP(wrapped);
                     }
                 }
 
@@ -81,7 +81,7 @@ namespace IPChecker
                 {
                     if(CheckUrl(url, out string newURL))
                     {
-                        return Check1(newURL, proxy, type, timeout, 0, out error);
+                        return CheckWithFallback(newURL, proxy, type, timeout, 0, out error);
                     }
                 }
 
@@ -93,7 +93,7 @@ namespace IPChecker
                 {
                     if (CheckUrl(url, out string newURL))
                     {
-                        return Check1(newURL, proxy, type, timeout, 0, out error);
+                        return CheckWithFallback(newURL, proxy, type, timeout, 0, out error);
                     }
                 }
                 error = checkResult.Message;
@@ -101,22 +101,22 @@ namespace IPChecker
             }
         }
 
-        private static async Task<CheckResult> Check2(string url, string proxy, ProxyType type, int timeout)
+        private static async Task<CheckResult> CheckWithTimeout(string url, string proxy, ProxyType type, int timeout)
         {
             CheckResult checkResult = new CheckResult();
-            var task = Check3(url, proxy, type);
-            bool isTimeout = await StaticClass.TryWithTimeoutAfter(task, TimeSpan.FromSeconds(timeout), result =>
+            var task = FetchAsync(url, proxy, type);
+            bool completed = await StaticClass.TryWithTimeoutAfter(task, TimeSpan.FromSeconds(timeout), result =>
             {
                 checkResult = result;
             });
-            if (!isTimeout)
+            if (!completed)
             {
                 checkResult.Message = "Timeout";
             }
             return checkResult;
         }
 
-        private static Task<CheckResult> Check3(string url, string proxy, ProxyType type)
+        private static Task<CheckResult> FetchAsync(string url, string proxy, ProxyType type)
         {
             return Task.Run(() => 
             {
@@ -153,7 +153,7 @@ namespace IPChecker
         /// <returns></returns>
         public static bool CheckIsValidIP(string ip)
         {
-            if(System.Net.IPAddress.TryParse(ip, out var _IP) && (_IP.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || ip.Split('.').Length == 4))
+            if(System.Net.IPAddress.TryParse(ip, out var address) && (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || ip.Split('.').Length == 4))
             {
                 return true;
             }
@@ -172,9 +172,7 @@ namespace IPChecker
                 // 处理特殊的情况
                 if (content.Contains(" is expired; request_uuid: ")) return content;
 
-                string reg = @"(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])";
-                reg = @"^(1\d{2}|2[0-4]\d|25[0-5]|[1-9]\d|[1-9])\.(1\d{2}|2[0-4]\d|25[0-5]|[1-9]\d|\d)\\.(1\d{2}|2[0-4]\d|25[0-5]|[1-9]\d|\d)\\.(1\d{2}|2[0-4]\d|25[0-5]|[1-9]\d|\d)$";
-                reg = @"((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})(\.((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})){3}";
+                string reg = @"((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})(\.((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})){3}";
                 Regex regex = new Regex(reg, RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 var matchs = regex.Matches(content);
                 if (matchs != null && matchs.Count > 0)
@@ -260,18 +258,18 @@ namespace IPChecker
             {
                 if (string.IsNullOrEmpty(dateFormat)) dateFormat = "yyyyMMdd";
                 var dt = DateTime.Today.AddDays(-daysBeforeToday);
-                foreach (var dirx in dirs)
+                foreach (var dir in dirs)
                 {
-                    string[] arr = dirx.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                    var tDir = arr[arr.Length - 1];
-                    if (string.IsNullOrEmpty(tDir)) continue;
+                    string[] arr = dir.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                    var dirName = arr[arr.Length - 1];
+                    if (string.IsNullOrEmpty(dirName)) continue;
                     try
                     {
                         // 将目录的名字“yyyyMMdd”转为datetime格式
-                        var dirDt = DateTime.ParseExact(tDir, dateFormat, System.Globalization.CultureInfo.InvariantCulture);
+                        var dirDt = DateTime.ParseExact(dirName, dateFormat, System.Globalization.CultureInfo.InvariantCulture);
                         if(dirDt < dt)
                         {
-                            Directory.Delete(dirx, true);
+                            Directory.Delete(dir, true);
                         }
                     }
                     catch(Exception)

@@ -1,6 +1,6 @@
 // 替身：IP检测接口（ip.lookup-host.example、ip1.lookup-host.example 的 /IP/Get.aspx），本机无法访问真实服务器。
 // 在参数给出的地址和端口（默认 127.0.0.1 80）上监听，对每个 GET /IP/Get.aspx 以其所见连接的对端地址作答，
-// 格式与 IPCheckHelper.Check1 所解析的相同：([IPEncryptor.IP(地址)])。
+// 格式与 IPCheckHelper.CheckWithFallback 所解析的相同：([IPEncryptor.IP(地址)])。
 using IPChecker;
 using System;
 using System.IO;
