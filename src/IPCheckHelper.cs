@@ -60,7 +60,7 @@ namespace IPChecker
                     if (!string.IsNullOrEmpty(wrapped))
                     {
                         wrapped = wrapped.Substring(2, wrapped.Length - 4);
-                        ipString = IPEncryptor._IP(wrapped);
+                        ipString = IPEncryptor.Decrypt(wrapped);
                     }
                 }
 

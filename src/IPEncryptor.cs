@@ -7,22 +7,22 @@ namespace IPChecker
 {
     static class IPEncryptor
     {
-        public static string IP(string ip)
+        public static string Encrypt(string ip)
         {
             return DesEncript(ip, "YOUR_DES_KEY", "YOUR_DES_IV");
         }
 
-        public static string _IP(string ip)
+        public static string Decrypt(string ip)
         {
             return DesDecript(ip, "YOUR_DES_KEY", "YOUR_DES_IV");
         }
 
-        public static string IP(string ip, string key)
+        public static string Encrypt(string ip, string key)
         {
             return DesEncript(ip, key, "YOUR_DES_IV");
         }
 
-        public static string _IP(string ip, string key)
+        public static string Decrypt(string ip, string key)
         {
             return DesDecript(ip, key, "YOUR_DES_IV");
         }
