@@ -121,21 +121,21 @@ namespace IPChecker
                 {
                     string setCookie = response.Headers["Set-Cookie"];
                     setCookie = setCookie.Replace(", ", "&*&");
-                    CookieCollection list = SetCookie2(setCookie);
-                    foreach (System.Net.Cookie lc in list)
+                    CookieCollection list = ParseCookies(setCookie);
+                    foreach (System.Net.Cookie item in list)
                     {
-                        string[] arr = cookie.Split(';');
-                        string tmp = lc.ToString();
-                        string[] arr2 = tmp.Split('=');
-                        string tmp2 = "";
-                        for (int a = 0; a < arr.Length; a++)
+                        string[] pairs = cookie.Split(';');
+                        string newCookie = item.ToString();
+                        string[] newPair = newCookie.Split('=');
+                        string kept = "";
+                        for (int a = 0; a < pairs.Length; a++)
                         {
-                            if (arr[a].Split('=')[0] != arr2[0] && arr[a].Trim() != "")
+                            if (pairs[a].Split('=')[0] != newPair[0] && pairs[a].Trim() != "")
                             {
-                                tmp2 += arr[a] + ";";
+                                kept += pairs[a] + ";";
                             }
                         }
-                        cookie = tmp2 + tmp + ";";
+                        cookie = kept + newCookie + ";";
                     }
                 }
                 catch { }
@@ -181,11 +181,11 @@ namespace IPChecker
             if (string.IsNullOrEmpty(proxy)) return;
             WebProxy wp = new WebProxy();
             Uri uri;
-            var ss = proxy.Split(':');
-            if (ss.Length >= 4)
+            var parts = proxy.Split(':');
+            if (parts.Length >= 4)
             {
-                uri = new Uri("http://" + ss[0] + ":" + ss[1]);
-                wp.Credentials = new NetworkCredential(ss[2], ss[3]);
+                uri = new Uri("http://" + parts[0] + ":" + parts[1]);
+                wp.Credentials = new NetworkCredential(parts[2], parts[3]);
             }
             else
             {
@@ -200,7 +200,7 @@ namespace IPChecker
             MemoryStream outstream = new MemoryStream();
             byte[] buffer = new byte[4096];
             int bytesRead;
-            while ((bytesRead = instream.Read(buffer, 0, 4096)) > 0)
+            while ((bytesRead = instream.Read(buffer, 0, buffer.Length)) > 0)
             {
                 outstream.Write(buffer, 0, bytesRead);
             }
@@ -287,52 +287,47 @@ namespace IPChecker
         /// <returns></returns>
         internal static long JsTimeStamp()
         {
-            long intResult = 0;
-            DateTime startTime = new DateTime(1970, 1, 1, 0, 0, 0);
-            intResult = (DateTime.UtcNow.Ticks - startTime.Ticks) / 10000;
-            return intResult;
+            return (DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerMillisecond;
         }
 
-        private static Cookie SetCookie(string cookie_str)
+        private static Cookie ParseCookie(string cookie_str)
         {
-            System.Collections.Queue cookie_queue = null;
-            Cookie cook = null;
-            cookie_queue = new System.Collections.Queue(cookie_str.Split(';'));
+            System.Collections.Queue cookie_queue = new System.Collections.Queue(cookie_str.Split(';'));
 
-            string qu = cookie_queue.Dequeue().ToString();
+            string part = cookie_queue.Dequeue().ToString();
             string name = "";
             string value = "";
-            int index = qu.IndexOf("=");
+            int index = part.IndexOf("=");
             if (index < 0)
             {
-                name = qu;
+                name = part;
                 value = "";
             }
             else
             {
-                name = qu.Substring(0, index);
+                name = part.Substring(0, index);
                 try
                 {
-                    value = qu.Substring(index + 1, qu.Length - index - 1);
+                    value = part.Substring(index + 1, part.Length - index - 1);
                 }
                 catch { }
             }
-            cook = new Cookie(name, value);
+            Cookie cook = new Cookie(name, value);
             while (cookie_queue.Count > 0)
             {
-                qu = cookie_queue.Dequeue().ToString();
-                index = qu.IndexOf("=");
+                part = cookie_queue.Dequeue().ToString();
+                index = part.IndexOf("=");
                 if (index < 0)
                 {
-                    name = qu;
+                    name = part;
                     value = "";
                 }
                 else
                 {
-                    name = qu.Substring(0, index);
+                    name = part.Substring(0, index);
                     try
                     {
-                        value = qu.Substring(index + 1, qu.Length - index - 1);
+                        value = part.Substring(index + 1, part.Length - index - 1);
                     }
                     catch { }
                 }
@@ -354,17 +349,16 @@ namespace IPChecker
             return cook;
         }
 
-        private static CookieCollection SetCookie2(string cookies_str)
+        private static CookieCollection ParseCookies(string cookies_str)
         {
             CookieCollection outCookies = new CookieCollection();
-            var ccs = cookies_str.Split(',');
+            var entries = cookies_str.Split(',');
 
-            foreach (var csc in ccs)
+            foreach (var entry in entries)
             {
-                var csctmp = csc.Replace("&*&", ", ");
                 try
                 {
-                    outCookies.Add(SetCookie(csctmp));
+                    outCookies.Add(ParseCookie(entry.Replace("&*&", ", ")));
                 }
                 catch { }
             }
