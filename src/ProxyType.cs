@@ -204,7 +204,7 @@ namespace IPChecker
         /// <summary>
         /// 是否为带授权的Socks代理。
         /// </summary>
-        public bool IsS5WithAuth
+        public bool IsSocksWithAuth
         {
             get
             {

@@ -60,7 +60,7 @@ namespace IPChecker
             try
             {
                 ProxyServer ps = ProxyServer.Parse(type, proxy);
-                HttpToSocks5Proxy socks5 = ps.IsS5WithAuth
+                HttpToSocks5Proxy socks5 = ps.IsSocksWithAuth
                     ? new HttpToSocks5Proxy(ps.Server, ps.Port, ps.Username, ps.Password)
                     : new HttpToSocks5Proxy(ps.Server, ps.Port);
                 using (HttpClient client = new HttpClient(new HttpClientHandler { Proxy = socks5 }))
